@@ -1,0 +1,19 @@
+namespace Ixrovik.Localization.Translation.Models
+{
+    using System;
+
+    public class TranslationStartedPayload
+    {
+        public string JobId { get; set; }
+
+        public Guid? SessionId { get; set; }
+
+        public string ItemId { get; set; }
+
+        public string Language { get; set; }
+
+        public string Status { get; set; }
+
+        public string BatchId { get; set; }
+    }
+}
