@@ -1,4 +1,5 @@
 using System;
+using System.Web.Mvc;
 using System.Web.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.DependencyInjection;

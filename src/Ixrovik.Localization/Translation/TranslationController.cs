@@ -1649,10 +1649,9 @@ namespace Ixrovik.Localization.Translation
                 var response = await apiClient.GetResponse(
                     model: defaultModel,
                     messages: messages,
-                    gptFunctions: null,
-                    streamChunkCallback: null,
-                    maxResponseTokensOverride: 40,
-                    forceOpenAiMaxCompletionTokens: false);
+                    functions: null,
+                    streamCallback: null,
+                    maximumAnswerLength: 40);
 
                 var suggested = response?.Content?.Trim()?.Trim('"', '\'', ' ', '.');
                 if (string.IsNullOrWhiteSpace(suggested))

@@ -5,7 +5,6 @@ using Ixrovik.Content.Editor;
 using Ixrovik.Core;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Definitions;
-using Ixrovik.Localization.Naming;
 
 namespace Ixrovik.Localization.Translation
 {

@@ -51,7 +51,7 @@ namespace Ixrovik.Localization.Translation
         public bool GetDisplayCosts() => _translationConfig.Get().DisplayCosts;
     }
 
-    [System.Web.SessionState.SessionState(System.Web.SessionState.SessionStateBehavior.ReadOnly)]
+    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.ReadOnly)]
     public class TranslationSettingsController : BaseController
     {
         private readonly TranslationSettingsAdministration _administration;

@@ -15,7 +15,6 @@ using Ixrovik.Localization.Translation.Models;
 using Ixrovik.Operations;
 using Ixrovik.Realtime;
 using Ixrovik.Security;
-using Ixrovik.Localization.Translation.Repositories;
 using Ixrovik.Users;
 using Ixrovik.Utils;
 using JObject = Newtonsoft.Json.Linq.JObject;
@@ -575,7 +574,6 @@ public class Translator : ITranslator
                     async field =>
                     {
                         await ThrowIfQueuedTranslationAborted(queueManager, translationId, isQueued);
-                        await UpdateField(targetItem.Locale, RequireStore(targetItem), field, session);
                     },
                     progress =>
                     {
