@@ -34,6 +34,14 @@ namespace Ixrovik
         private static ContentSubject Subject =>
             ServiceLocator.ServiceProvider?.GetService<IContentSubjectResolver>()?.Current;
 
+        /// <summary>Signs the request's account in for the action's whole call flow: Mono's System.Web loses
+        /// HttpContext.Current after an action's first await.</summary>
+        protected override IAsyncResult BeginExecuteCore(AsyncCallback callback, object state)
+        {
+            using (Security.SignIn.As(Request.Headers[Security.SignIn.Header]))
+                return base.BeginExecuteCore(callback, state);
+        }
+
         /// <summary>Whether someone is signed in.</summary>
         protected bool IsAuthorized() => Subject is { } subject && !AccountNames.IsAnonymous(subject.UserName);
 
