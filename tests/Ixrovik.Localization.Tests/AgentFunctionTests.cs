@@ -57,6 +57,7 @@ public class AgentFunctionTests(HostFixture host)
         Assert.Equal(("Completed", 8), (batch.Status, batch.CompletedJobs));
         var subscription = ((AgentTriggerService)host.Get<IAgentTriggerService>()).Subscriptions
             .Single(candidate => candidate.Id == (Guid)answer["completionTriggerSubscriptionId"]!);
+        await BatchQueueTests.Eventually(() => subscription.Received.Count > 0);
         Assert.Equal(batchId.ToString(), (string)JObject.Parse(subscription.Received.Single())["batchId"]);
 
         var status = await Execute("get-batch-status", "{\"batchId\":\"" + batchId + "\"}", Context(Seed.Editor));

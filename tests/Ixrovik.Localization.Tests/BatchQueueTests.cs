@@ -34,6 +34,13 @@ public class BatchQueueTests(HostFixture host)
         throw new TimeoutException("Batch " + batchId + " did not end.");
     }
 
+    /// <summary>Waits for what the worker announces after a batch ends.</summary>
+    internal static async Task Eventually(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 100 && !condition(); attempt++)
+            await Task.Delay(100);
+    }
+
     [Fact]
     public async Task A_queued_batch_creates_the_target_versions_in_the_background()
     {
@@ -209,6 +216,7 @@ public class BatchManagementTests(HostFixture host)
         List<string> Received(Guid batchId) => Realtime.Websockets.Sent
             .Where(message => message.Audience == "session:" + follower && message.Json.Contains(batchId.ToString()))
             .Select(message => message.Type).ToList();
+        await BatchQueueTests.Eventually(() => Received(batches[0]).Contains("translation-batch-completed"));
         Assert.Contains("translation-finished", Received(batches[0]));
         Assert.Single(Received(batches[0]), "translation-batch-completed");
         Assert.Empty(Received(batches[1]));
