@@ -93,10 +93,9 @@ namespace Ixrovik.Localization.Translation
             return result;
         }
 
-        private async Task<TranslationRecord> GetRowAsync(Guid id)
+        private Task<TranslationRecord> GetRowAsync(Guid id)
         {
-            return (await QueryAsync("SELECT " + RowColumns + " FROM [Ixrovik.Translations] WHERE Id = @Id",
-                TranslationManager.ReadTranslationRecord, ("@Id", id))).FirstOrDefault();
+            return new TranslationManager(_traceLog, _connections).GetTranslationById(id);
         }
 
         /// <summary>
