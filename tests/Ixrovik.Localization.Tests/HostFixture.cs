@@ -30,7 +30,8 @@ public sealed class HostFixture : IDisposable
             RedirectStandardOutput = true,
             UseShellExecute = false
         })!;
-        var line = _sqlServer.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The SQL Server stand-in did not start.");
+        var line = _sqlServer.StandardOutput.ReadLine();
+        if (line?.StartsWith("port=") != true) throw new InvalidOperationException("The SQL Server stand-in did not start: " + line);
         Environment.SetEnvironmentVariable("IXROVIK_CONNECTION_STRING",
             $"Data Source=127.0.0.1,{line.Substring("port=".Length)};Initial Catalog=Ixrovik;User ID=sa;Password=x;Encrypt=false");
 
