@@ -117,7 +117,6 @@ namespace Ixrovik.Localization.Translation
                 return;
             }
 
-            await queue.RecalculateBatchCountersAsync(batchId.Value);
             var batches = new TranslationBatchManager(Service<ITraceLog>());
             var batch = await batches.GetBatchAsync(batchId.Value);
             if (batch == null)
