@@ -230,8 +230,10 @@ namespace Ixrovik.Content
 
         public VersionSelector SelectorForPersistedVersion(int number) => VersionSelector.Persisted(number);
 
-        private bool CurrentMayWrite() =>
-            SystemContentScope.IsActive || _subjects?.Current is { CanWrite: true } subject && !AccountNames.IsAnonymous(subject.UserName);
+        /// <summary>Whether the subject (the acting one when none is given, or the platform itself) may write in this store.</summary>
+        internal bool MayWrite(ContentSubject subject = null) =>
+            Store.CanWrite && (subject == null && SystemContentScope.IsActive
+                || (subject ?? _subjects?.Current) is { CanWrite: true } writer && !AccountNames.IsAnonymous(writer.UserName));
 
         public Task<EditingView> LoadForEditingAsync(ContentRef reference)
         {
@@ -244,7 +246,7 @@ namespace Ixrovik.Content
                 var persisted = Persisted(item, reference.Locale, number);
                 var reason = number == 0 ? "The item has no version in " + reference.Locale + "."
                     : !Store.CanWrite ? "The store is read-only."
-                    : !CurrentMayWrite() ? "You do not have write access to this item." : null;
+                    : !MayWrite() ? "You do not have write access to this item." : null;
                 var revision = number == 0 ? null : RevisionOf(item, reference.Locale, number) ?? Bump(item, reference.Locale, number);
                 return Task.FromResult(new EditingView
                 {
@@ -266,7 +268,7 @@ namespace Ixrovik.Content
         {
             newRevision = null;
             var item = Item(reference.ItemId);
-            if (item == null || !Store.CanWrite || !CurrentMayWrite())
+            if (item == null || !MayWrite())
                 return new MutationOutcome.Rejected { Kind = MutationOutcome.RejectionKind.PermissionDenied, Message = "The item cannot be written." };
             lock (item)
             {
@@ -313,7 +315,7 @@ namespace Ixrovik.Content
         public Task<MutationOutcome> AddVersionAsync(ContentVersionCreation creation)
         {
             var item = Item(creation.Reference.ItemId);
-            if (item == null || !Declares(creation.Locale) || !Store.CanWrite || !CurrentMayWrite())
+            if (item == null || !Declares(creation.Locale) || !MayWrite())
                 return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected
                 {
                     Kind = MutationOutcome.RejectionKind.PermissionDenied,
@@ -385,10 +387,7 @@ namespace Ixrovik.Content
         public bool? MayWriteLocale(ContentEditCoordinate coordinate, ContentSubject subject)
         {
             if (coordinate == null || Item(coordinate.Item.ItemId) == null) return null;
-            if (!Declares(coordinate.Locale) || !Store.CanWrite) return false;
-            if (subject == null && SystemContentScope.IsActive) return true;
-            subject ??= _subjects?.Current;
-            return subject is { CanWrite: true } && !AccountNames.IsAnonymous(subject.UserName);
+            return Declares(coordinate.Locale) && MayWrite(subject);
         }
     }
 }

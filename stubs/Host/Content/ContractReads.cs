@@ -53,7 +53,7 @@ namespace Ixrovik.Content.Contracts
             var versions = backend?.VersionNumbersOf(id, locale);
             if (versions == null) return null;
             if (version > 0 && !versions.Contains(version)) return false;
-            return backend.Store.CanWrite && (subject == null && SystemContentScope.IsActive || Subject(subject) is { CanWrite: true } && IsPerson(subject));
+            return backend.MayWrite(subject);
         }
 
         private static ContentSubject Subject(ContentSubject subject) =>
