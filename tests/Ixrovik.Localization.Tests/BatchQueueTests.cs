@@ -81,6 +81,26 @@ public class BatchQueueTests(HostFixture host)
                 Seed.Answer(await controller.RequestBatchTranslation(Request("Nobody", Guid.NewGuid(), Seed.Team))).Status);
         }
     }
+
+    [Fact]
+    public async Task While_the_database_is_unavailable_the_worker_waits_its_poll_interval_between_attempts()
+    {
+        var connectionString = Environment.GetEnvironmentVariable("IXROVIK_CONNECTION_STRING");
+        int Failures() => host.TraceLog.Recent.Count(line => line.Contains("TranslationQueueService polling failed"));
+        var before = Failures();
+        Environment.SetEnvironmentVariable("IXROVIK_CONNECTION_STRING", "Data Source=127.0.0.1,1;User ID=sa;Password=x;Encrypt=false;Connect Timeout=1");
+        try
+        {
+            host.Get<TranslationQueueService>().SignalWorkAvailable();
+            await Task.Delay(3000);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IXROVIK_CONNECTION_STRING", connectionString);
+        }
+
+        Assert.InRange(Failures() - before, 1, 4);
+    }
 }
 
 [Collection("host")]

@@ -173,10 +173,11 @@ namespace Ixrovik.Localization.Translation
                         }
 
                         _backgroundWorkGate.LogUnexpectedException(WorkerName, ex);
-                        continue;
                     }
-
-                    _traceLog.Error<TranslationQueueService>("Translation queue worker loop failed", ex);
+                    else
+                    {
+                        _traceLog.Error<TranslationQueueService>("Translation queue worker loop failed", ex);
+                    }
                 }
 
                 try
