@@ -46,6 +46,12 @@ public class TranslationManagerTests(HostFixture host)
         Assert.Equal(ids, (await Manager.ListBatchTranslations(batch)).Select(record => record.Id));
         Assert.Equal(new[] { ids[2], ids[1] }, (await Manager.ListRecentTranslations(take: 2)).Select(record => record.Id));
         Assert.Equal(new[] { ids[1], ids[0] }, (await Manager.ListRecentTranslations(take: 2, skip: 1)).Select(record => record.Id));
+
+        var session = Guid.NewGuid();
+        await new TranslationBatchManager().CreateBatchAsync(new TranslationBatch { Id = batch, InitiatorSessionId = session.ToString() });
+        await Manager.LogTranslation(Seed.Store, item, "de-DE", "en", "Error", null);
+        Assert.Equal(new[] { ids[2], ids[1], ids[0] }, (await Manager.ListRecentTranslations(session)).Select(record => record.Id));
+        Assert.Empty(await Manager.ListRecentTranslations(session, "Error"));
     }
 
     [Fact]

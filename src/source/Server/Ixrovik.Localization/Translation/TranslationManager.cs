@@ -52,11 +52,15 @@ namespace Ixrovik.Localization.Translation
 
                 var query = new SqlCommand(
                     "SELECT Id, SequenceId, Store, ItemId, TargetLanguage, SourceLanguage, Status, Timestamp, Hash, Message, BatchId, Metadata, WorkerInstanceId, ClaimedAtUtc, LastHeartbeatUtc, AttemptCount, TotalCost, CAST(Version AS bigint) AS Version " +
-                    "FROM [Ixrovik.Translations] ORDER BY Timestamp DESC OFFSET @Skip ROWS FETCH NEXT @Take ROWS ONLY",
+                    "FROM [Ixrovik.Translations] WHERE (@Status IS NULL OR Status = @Status) " +
+                    "AND (@SessionId IS NULL OR BatchId IN (SELECT Id FROM [Ixrovik.TranslationBatches] WHERE InitiatorSessionId = @SessionId)) " +
+                    "ORDER BY Timestamp DESC OFFSET @Skip ROWS FETCH NEXT @Take ROWS ONLY",
                     connection);
 
                 query.Parameters.AddWithValue("@Take", take);
                 query.Parameters.AddWithValue("@Skip", skip);
+                query.Parameters.AddWithValue("@Status", (object)status ?? DBNull.Value);
+                query.Parameters.AddWithValue("@SessionId", (object)sessionId?.ToString() ?? DBNull.Value);
 
                 using (var reader = await query.ExecuteReaderAsync())
                 {
