@@ -786,6 +786,7 @@ namespace Ixrovik.Localization.Translation
                     await ApplyParsedTranslations(retry1, batchKeys, translatedFields, translations, fieldTranslated, reportProgress, totalFields, "fieldTranslated:retry");
                 }
 
+                MergeStreamedBatchTranslations(fields, translatedFields, translations);
                 missingFields = GetMissingBatchFields(fields, translatedFields);
             }
 
