@@ -35,6 +35,8 @@ namespace Ixrovik.Localization.Translation
         /// <summary>
         /// Retrieves recent translations ordered by timestamp descending.
         /// </summary>
+        /// <param name="sessionId">Only records of batches initiated from this edit session; null for all.</param>
+        /// <param name="status">Only records with this status; null for all.</param>
         /// <param name="take">Number of records to take (default 100).</param>
         /// <param name="skip">Number of records to skip (default 0).</param>
         /// <returns>List of recent translations ordered by newest first.</returns>
