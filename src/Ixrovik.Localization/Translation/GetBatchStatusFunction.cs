@@ -5,10 +5,9 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Functions;
-using Ixrovik.Localization.Translation;
 using Ixrovik.Operations;
 
-namespace Ixrovik.Ai.Functions
+namespace Ixrovik.Localization.Translation
 {
   /// <summary>
   /// Point-in-time read of a batch's aggregate state (<see cref="TranslationBatch"/>: expected/completed/
