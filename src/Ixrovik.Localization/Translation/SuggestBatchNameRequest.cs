@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Ixrovik.Localization.Translation
 {
-    // RQ-3: request payload for suggesting a batch name
+    // Request payload for suggesting a batch name
     public class SuggestBatchNameRequest
     {
         [Newtonsoft.Json.JsonProperty("Items")]
@@ -17,7 +17,7 @@ namespace Ixrovik.Localization.Translation
         public List<string> TargetLanguages { get; set; } = new List<string>();
     }
 
-    // RQ-3: response payload for suggesting a batch name
+    // Response payload for suggesting a batch name
     public class SuggestBatchNameResponse
     {
         [Newtonsoft.Json.JsonProperty("name")]

@@ -8,7 +8,7 @@ using Ixrovik.Operations;
 namespace Ixrovik.Localization.Translation
 {
     /// <summary>
-    /// RQ-R5-6: adapts first-party extension implementations during the one-release deprecation.
+    /// Adapts first-party extension implementations during the one-release deprecation.
     /// </summary>
     /// <remarks>
     /// <para>Legacy descriptor-typed members remain as adapters for one release and are
@@ -101,7 +101,7 @@ namespace Ixrovik.Localization.Translation
                 field.OwnerVersion > 0 ? field.OwnerVersion : NumberOf(field.Owner),
                 Guid.Empty);
 
-        /// <summary>RQ-R7-8: resolves a ref's number on its serving store. 0 when unknowable.</summary>
+        /// <summary>Resolves a ref's number on its serving store. 0 when unknowable.</summary>
         private static int NumberOf(ContentRef reference)
         {
             if (reference == null || reference.IsMoving)

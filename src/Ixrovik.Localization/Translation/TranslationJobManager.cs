@@ -17,7 +17,7 @@ namespace Ixrovik.Localization.Translation
         private readonly ConcurrentDictionary<string, SemaphoreSlim> BatchSemaphores = new ConcurrentDictionary<string, SemaphoreSlim>();
         private readonly HashSet<string> _runningJobs = new HashSet<string>();
 
-        // AC-3: cached limits and semaphore recreation support
+        // Cached limits and semaphore recreation support
         private int _cachedGlobalLimit;
         private int _cachedPerBatchLimit;
 
@@ -62,7 +62,7 @@ namespace Ixrovik.Localization.Translation
             batchId = TranslationGuid.Normalize(batchId);
             if (job == null)
                 throw new ArgumentNullException(nameof(job));
-            // AC-3: refresh limits before acquiring semaphores so limit changes take effect immediately
+            // Refresh limits before acquiring semaphores so limit changes take effect immediately
             RefreshLimitsIfChanged();
 
             SemaphoreSlim batchSemaphore = null;
@@ -151,7 +151,7 @@ namespace Ixrovik.Localization.Translation
                 _runningJobs.Add(key);
             }
 
-            // RQ-R8-9: capture the requesting person on the request task; the background job runs under a
+            // Capture the requesting person on the request task; the background job runs under a
             // Task.Run task whose scope the request task's render scope must not reach.
             ActingSubject person = PersonReadRoute.ServingPerson();
 
