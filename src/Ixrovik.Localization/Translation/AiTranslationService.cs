@@ -704,9 +704,9 @@ namespace Ixrovik.Localization.Translation
             // parse the response and merge the results instead of returning early.
             if (string.IsNullOrWhiteSpace(response.Error))
             {
-                var response1 = TryExtractFields(response.Content, traceLog, "primary response");
-                if (response1 != null) {
-                    await ApplyParsedTranslations(response1, batchKeys, translatedFields, translations, fieldTranslated, reportProgress, totalFields, "fieldTranslated:primary");
+                var primaryFields = TryExtractFields(response.Content, traceLog, "primary response");
+                if (primaryFields != null) {
+                    await ApplyParsedTranslations(primaryFields, batchKeys, translatedFields, translations, fieldTranslated, reportProgress, totalFields, "fieldTranslated:primary");
                 }
             }
             else
@@ -781,9 +781,9 @@ namespace Ixrovik.Localization.Translation
                     throw new InvalidOperationException("AI translation failed: " + retryResponse.Error);
                 }
 
-                var retry1 = TryExtractFields(retryResponse.Content, traceLog, "retry response");
-                if (retry1 != null) {
-                    await ApplyParsedTranslations(retry1, batchKeys, translatedFields, translations, fieldTranslated, reportProgress, totalFields, "fieldTranslated:retry");
+                var retryFields = TryExtractFields(retryResponse.Content, traceLog, "retry response");
+                if (retryFields != null) {
+                    await ApplyParsedTranslations(retryFields, batchKeys, translatedFields, translations, fieldTranslated, reportProgress, totalFields, "fieldTranslated:retry");
                 }
 
                 MergeStreamedBatchTranslations(fields, translatedFields, translations);

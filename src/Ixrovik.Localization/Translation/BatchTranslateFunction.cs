@@ -158,7 +158,7 @@ namespace Ixrovik.Localization.Translation
 
             var targetLanguages = new List<string>();
 
-            var translationService = string.IsNullOrWhiteSpace(parsed.Provider) ? "AI" : parsed.Provider;
+            var providerName = string.IsNullOrWhiteSpace(parsed.Provider) ? "AI" : parsed.Provider;
             var requestedSourceLanguage = parsed.SourceLanguage;
             if (string.IsNullOrWhiteSpace(requestedSourceLanguage)
                 || requestedItems.Any(item => string.IsNullOrWhiteSpace(item?.Store)))
@@ -199,10 +199,10 @@ namespace Ixrovik.Localization.Translation
                 }
 
                 // Find translation service by name or display name
-                var service = FindServiceByName(translationService);
+                var service = FindServiceByName(providerName);
                 if (service == null)
                 {
-                    return new ToolCallResult { Error = $"Translation provider '{translationService}' not found." };
+                    return new ToolCallResult { Error = $"Translation provider '{providerName}' not found." };
                 }
 
                 // Resolve items by explicit source-language coordinates only.

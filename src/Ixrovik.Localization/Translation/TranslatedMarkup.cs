@@ -88,7 +88,7 @@ internal static class TranslatedMarkup
 
         foreach (var token in tokens)
         {
-            var reading0 = reading;
+            var previousReading = reading;
             reading = null;
 
             switch (token.Kind)
@@ -108,7 +108,7 @@ internal static class TranslatedMarkup
                     break;
 
                 case HtmlTokenKind.RawText:
-                    if (reading0 is not { Value: true })
+                    if (previousReading is not { Value: true })
                     {
                         /// The content of an element that was refused goes with it.
                         AddOnce(changes, "the content of <" + token.Name + ">");

@@ -58,7 +58,7 @@ namespace Ixrovik.Localization.Translation
             IEnumerable<ITranslationService> translationServices,
             TranslationServiceRegistry registry,
             ITraceLog traceLog,
-            IxrovikSettings i,
+            IxrovikSettings ixrovikSettings,
             TranslationSettings translationSettings,
             ITranslationProviderStore translationProviders,
             IEnumerable<IItemExportFilter> itemExportFilters,
@@ -660,19 +660,19 @@ namespace Ixrovik.Localization.Translation
                 if (!CanRead(store, parsedItemId, locale))
                     continue;
 
-                var filteredRecords = _translationManager.SelectLatestEffectiveRecord(
+                var latestRecord = _translationManager.SelectLatestEffectiveRecord(
                     records.Where(CanReadRecord).ToList(), locale);
 
-                _traceLog.Debug($"Selected status for {locale}: {filteredRecords.Status} (Updated={filteredRecords.Timestamp}, BatchId={filteredRecords.BatchId})");
+                _traceLog.Debug($"Selected status for {locale}: {latestRecord.Status} (Updated={latestRecord.Timestamp}, BatchId={latestRecord.BatchId})");
 
                 //LANG MAPPING
                 var sourceLanguage = _translator.GetSourceLanguage(locale, source.Row.Reference);
                 if (!CanRead(store, parsedItemId, sourceLanguage))
                     continue;
-                filteredRecords.Store = store;
-                filteredRecords.ItemId = parsedItemId;
-                filteredRecords.SourceLanguage = sourceLanguage;
-                result.Add(filteredRecords);
+                latestRecord.Store = store;
+                latestRecord.ItemId = parsedItemId;
+                latestRecord.SourceLanguage = sourceLanguage;
+                result.Add(latestRecord);
             }
 
             return JsonResult(result);
@@ -1322,10 +1322,10 @@ namespace Ixrovik.Localization.Translation
                     return ErrorResult(HttpStatusCode.BadRequest, "BatchId and SessionId are required");
                 }
 
-                var batchVisible = await DenyUnlessBatchVisible(batchGuid);
-                if (batchVisible != null)
+                var denied = await DenyUnlessBatchVisible(batchGuid);
+                if (denied != null)
                 {
-                    return batchVisible;
+                    return denied;
                 }
 
                 var sessionIdStr = request.SessionId.ToString();
@@ -1404,7 +1404,7 @@ namespace Ixrovik.Localization.Translation
                         return false;
                     }
 
-                    if (isExcludedAsync(it))
+                    if (isExcluded(it))
                     {
                         return false;
                     }
@@ -1418,7 +1418,7 @@ namespace Ixrovik.Localization.Translation
                         {
                             continue;
                         }
-                        if (isExcludedAsync(child))
+                        if (isExcluded(child))
                         {
                             continue;
                         }
@@ -1440,7 +1440,7 @@ namespace Ixrovik.Localization.Translation
                 }
 
                 // Skips items excluded by the item-export filters or by content type.
-                bool isExcludedAsync(TranslationItem item)
+                bool isExcluded(TranslationItem item)
                 {
                     return ItemExportTraversal.ShouldSkipCoordinate(
                         item.ToExportCoordinate(), _itemExportFilters) || isExcludedType(item);
@@ -1513,10 +1513,10 @@ namespace Ixrovik.Localization.Translation
             }
             var isExcludedType = ExcludedContentTypeTest();
             // Skips items excluded by the item-export filters or by content type.
-            bool isExcludedAsync(TranslationItem item) =>
+            bool isExcluded(TranslationItem item) =>
                 ItemExportTraversal.ShouldSkipCoordinate(item.ToExportCoordinate(), _itemExportFilters)
                     || isExcludedType(item);
-            if (isExcludedAsync(root))
+            if (isExcluded(root))
             {
                 Flush(0, true);
                 return;
@@ -1540,7 +1540,7 @@ namespace Ixrovik.Localization.Translation
                 }
 
                 // Item-export exclusion fence: never seed an excluded item or its subtree.
-                if (isExcludedAsync(it))
+                if (isExcluded(it))
                 {
                     return;
                 }

@@ -204,15 +204,15 @@ namespace Ixrovik.Localization.Translation
                 try
                 {
                     var mappings = TranslationQueueManager.DeserializeLanguageMappings(batch.LanguageMappingsJson);
-                    var itemIds = batch.ItemCollectionId.HasValue
+                    var seedItems = batch.ItemCollectionId.HasValue
                         ? await _queueManager.GetSeedItemsAsync(batch.ItemCollectionId.Value)
                         : new List<TranslationSeedItem>();
 
                     var pendingRows = await RunForInitiatorAsync(
                         batch,
                         "translation batch " + TranslationGuid.Normalize(batch.Id),
-                        SourceReferences(itemIds, mappings),
-                        () => Task.FromResult(BuildPendingRows(batch, itemIds, mappings)));
+                        SourceReferences(seedItems, mappings),
+                        () => Task.FromResult(BuildPendingRows(batch, seedItems, mappings)));
 
                     if (pendingRows.Count == 0)
                     {
@@ -287,7 +287,7 @@ namespace Ixrovik.Localization.Translation
         }
 
         internal static IReadOnlyList<ContentRef> SourceReferences(
-            IEnumerable<TranslationSeedItem> itemIds,
+            IEnumerable<TranslationSeedItem> seedItems,
             IEnumerable<LanguageMapping> mappings)
         {
             var references = new List<ContentRef>();
@@ -298,7 +298,7 @@ namespace Ixrovik.Localization.Translation
                 .Where(code => code != null)
                 .Distinct(StringComparer.Ordinal)
                 .ToList();
-            foreach (var seed in itemIds ?? Enumerable.Empty<TranslationSeedItem>())
+            foreach (var seed in seedItems ?? Enumerable.Empty<TranslationSeedItem>())
             {
                 if (string.IsNullOrWhiteSpace(seed?.Store) || seed.ItemId == Guid.Empty)
                 {
@@ -316,13 +316,13 @@ namespace Ixrovik.Localization.Translation
 
         internal List<PendingTranslationRow> BuildPendingRows(
             TranslationBatch batch,
-            IEnumerable<TranslationSeedItem> itemIds,
+            IEnumerable<TranslationSeedItem> seedItems,
             IEnumerable<LanguageMapping> mappings)
         {
             var pendingRows = new List<PendingTranslationRow>();
             var deduplicationKeys = new HashSet<string>(StringComparer.Ordinal);
 
-            foreach (var seed in itemIds ?? Enumerable.Empty<TranslationSeedItem>())
+            foreach (var seed in seedItems ?? Enumerable.Empty<TranslationSeedItem>())
             {
                 if (string.IsNullOrWhiteSpace(seed?.Store) || seed.ItemId == Guid.Empty)
                 {

@@ -334,7 +334,7 @@ public class Translator : ITranslator
                     _traceLog.Warn<Translator>($"Field {value.Name} on {targetItem.ItemId.Braced()} is read-only on the new version and keeps its value.");
             }
             var layouts = LayoutsOf(store);
-            var source2ship = layouts?.LayoutOf(source, LayoutKind.Device);
+            var sourceLayout = layouts?.LayoutOf(source, LayoutKind.Device);
             if (changes.Count > 0)
             {
                 if (_writeScope.Value is { } restoreScope) restoreScope.Cancellation.ThrowIfCancellationRequested();
@@ -344,11 +344,11 @@ public class Translator : ITranslator
                 targetRevision = RevisionAfter(saveOutcome, target);
             }
 
-            if (source2ship?.HasDefinition == true)
+            if (sourceLayout?.HasDefinition == true)
             {
                 if (_writeScope.Value is { } restoreScope) restoreScope.Cancellation.ThrowIfCancellationRequested();
                 using var permission = SystemContentScope.Enter();
-                layouts!.InitializeLayout(target, source2ship);
+                layouts!.InitializeLayout(target, sourceLayout);
             }
         }
         catch (Exception ex)
