@@ -16,6 +16,7 @@ namespace Ixrovik.Localization.Translation
     public class AiTranslationService : ITranslationService
     {
         private const string ProviderName = "AI";
+        private const int MaxRetries = 5;
         private readonly ITraceLog _traceLog;
         private readonly ITranslationProviderStore _translationProviders;
         private readonly Ixrovik.Ai.IAiModelResolver _modelResolver;
@@ -115,12 +116,11 @@ namespace Ixrovik.Localization.Translation
         private string GetFinalPrompt(string systemPrompt, string customPrompt, string targetLanguage)
         {
             // Replace tokens in system prompt
-            string languageCode = targetLanguage;
             if (!string.IsNullOrWhiteSpace(systemPrompt))
             {
                 systemPrompt = systemPrompt
-                    .Replace("{targetLanguage}", languageCode)
-                    .Replace("{targetLanguageEnglish}", LanguageUtils.GetLanguageEnglishName(languageCode));
+                    .Replace("{targetLanguage}", targetLanguage)
+                    .Replace("{targetLanguageEnglish}", LanguageUtils.GetLanguageEnglishName(targetLanguage));
             }
 
             if (string.IsNullOrWhiteSpace(customPrompt))
@@ -723,7 +723,7 @@ namespace Ixrovik.Localization.Translation
 
             var missingFields = GetMissingBatchFields(fields, translatedFields);
             var retryAttempt = 0;
-            while (missingFields.Count > 0 && retryAttempt < 5)// MAX_RETRIES
+            while (missingFields.Count > 0 && retryAttempt < MaxRetries)
             {
                 retryAttempt++;
 
@@ -743,14 +743,14 @@ namespace Ixrovik.Localization.Translation
                     }
                 };
 
-                traceLog.Warn<AiTranslationService>($"AI translation returned a partial batch ({fields.Count - missingFields.Count}/{fields.Count}). Retrying {missingFields.Count} missing field(s) (attempt {retryAttempt}/{5}).");
+                traceLog.Warn<AiTranslationService>($"AI translation returned a partial batch ({fields.Count - missingFields.Count}/{fields.Count}). Retrying {missingFields.Count} missing field(s) (attempt {retryAttempt}/{MaxRetries}).");
                 ReportCurrentProgress(
                     reportProgress,
                     translatedFields,
                     totalFields,
                     missingFields.Count == 1
-                        ? $"Retry {retryAttempt}/{5}: 1 missing field..."
-                        : $"Retry {retryAttempt}/{5}: {missingFields.Count} missing fields...",
+                        ? $"Retry {retryAttempt}/{MaxRetries}: 1 missing field..."
+                        : $"Retry {retryAttempt}/{MaxRetries}: {missingFields.Count} missing fields...",
                     "reportProgress:retry-start");
 
                 var retryResponse = await apiClient.GetResponse(
@@ -766,7 +766,7 @@ namespace Ixrovik.Localization.Translation
                     useResponsesApi: true,
                     cancellationToken: default,
                     jobKey: diagnostics.Key);
-                diagnostics.Record($"Batch {batchNumber} · retry {retryAttempt}/5 ({missingFields.Count} missing field(s))", retryResponse);
+                diagnostics.Record($"Batch {batchNumber} · retry {retryAttempt}/{MaxRetries} ({missingFields.Count} missing field(s))", retryResponse);
 
                 if (retryResponse == null)
                 {
@@ -797,8 +797,8 @@ namespace Ixrovik.Localization.Translation
                     translatedFields,
                     totalFields,
                     missingFields.Count == 1
-                        ? $"Translation failed after {5} retries: 1 field still missing"
-                        : $"Translation failed after {5} retries: {missingFields.Count} fields still missing",
+                        ? $"Translation failed after {MaxRetries} retries: 1 field still missing"
+                        : $"Translation failed after {MaxRetries} retries: {missingFields.Count} fields still missing",
                     "reportProgress:retry-failed");
 
                 var translatedCount = fields.Count - missingFields.Count;

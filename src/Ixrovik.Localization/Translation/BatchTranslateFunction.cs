@@ -522,8 +522,7 @@ namespace Ixrovik.Localization.Translation
                 return;
             }
 
-            var itemId = item.Id;
-            if (!seenItemIds.Add((item.StoreId, itemId)))
+            if (!seenItemIds.Add((item.StoreId, item.Id)))
             {
                 return;
             }

@@ -1102,7 +1102,6 @@ namespace Ixrovik.Localization.Translation
                 }
 
                 var batchNotificationManager = GetSharedBatchNotificationManager();
-                var batchId = job.BatchId;
                 var eventPayload = new BatchJobEventPayload
                 {
                     BatchId = job.BatchId
@@ -1111,7 +1110,7 @@ namespace Ixrovik.Localization.Translation
                 eventPayload.Job = await _translationManager.GetTranslationById(request.Id);
                 eventPayload.Batch = await sourceBatchManager.GetBatchAsync(job.BatchId.Value);
                 await batchNotificationManager.NotifyBatchUpdate(
-                    batchId,
+                    job.BatchId,
                     "translation-aborted",
                     eventPayload);
 
@@ -1328,8 +1327,7 @@ namespace Ixrovik.Localization.Translation
                     return denied;
                 }
 
-                var sessionIdStr = request.SessionId.ToString();
-                GetSharedBatchNotificationManager().SubscribeToBatch(sessionIdStr, TranslationGuid.Normalize(batchGuid));
+                GetSharedBatchNotificationManager().SubscribeToBatch(request.SessionId.ToString(), TranslationGuid.Normalize(batchGuid));
 
                 return JsonResult(new BatchSubscriptionResponse
                 {
@@ -1359,8 +1357,7 @@ namespace Ixrovik.Localization.Translation
                     return ErrorResult(HttpStatusCode.BadRequest, "BatchId and SessionId are required");
                 }
 
-                var sessionIdStr = request.SessionId.ToString();
-                GetSharedBatchNotificationManager().UnsubscribeFromBatch(sessionIdStr, TranslationGuid.Normalize(batchGuid));
+                GetSharedBatchNotificationManager().UnsubscribeFromBatch(request.SessionId.ToString(), TranslationGuid.Normalize(batchGuid));
 
                 return JsonResult(new BatchSubscriptionResponse
                 {
@@ -1460,11 +1457,10 @@ namespace Ixrovik.Localization.Translation
                     }
                 }
 
-                var totalIncluded = roots.Count;
                 var response = new DiscoverItemsTreeResponse
                 {
                     Trees = roots,
-                    TotalIncluded = totalIncluded,
+                    TotalIncluded = roots.Count,
                     IsComplete = true
                 };
 

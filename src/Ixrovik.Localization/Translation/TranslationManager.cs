@@ -299,12 +299,10 @@ namespace Ixrovik.Localization.Translation
             }
 
             // Prefer active status, then most recent timestamp
-            var selected = candidates
+            return candidates
                 .OrderByDescending(x => IsActiveStatus(x.Status))
                 .ThenByDescending(x => x.Timestamp)
                 .First();
-
-            return selected;
         }
 
         /// <summary>
