@@ -1443,9 +1443,9 @@ namespace Ixrovik.Localization.Translation
                         item.ToExportCoordinate(), _itemExportFilters) || isExcludedType(item);
                 }
 
-                foreach (var s in req.RootItemIds)
+                foreach (var rootItemId in req.RootItemIds)
                 {
-                    if (!Guid.TryParse(s?.Trim().Trim('{', '}'), out var id))
+                    if (!Guid.TryParse(rootItemId?.Trim().Trim('{', '}'), out var id))
                     {
                         continue;
                     }
@@ -1498,8 +1498,8 @@ namespace Ixrovik.Localization.Translation
             Response.Headers["X-Content-Type-Options"] = "nosniff";
 
             string rootLang = !string.IsNullOrEmpty(req.Language)
-                && TranslationLanguageCodes.TryNormalize(req.Language, out var l)
-                ? l
+                && TranslationLanguageCodes.TryNormalize(req.Language, out var normalized)
+                ? normalized
                 : null;
             var root = TranslationRequestCoordinates.Resolve(req.Store, rootId, rootLang);
             if (root == null || !ContractAccess.MayRead(root.StoreId, root.Id, root.LanguageName).GetValueOrDefault())
