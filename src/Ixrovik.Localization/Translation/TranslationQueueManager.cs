@@ -254,9 +254,9 @@ namespace Ixrovik.Localization.Translation
             var active = (await QueryAsync(
                     "SELECT BatchId, COUNT(*) AS Running FROM [Ixrovik.Translations] WHERE BatchId IS NOT NULL AND Status = 'In Progress' " +
                     "AND LastHeartbeatUtc >= @Expired AND WorkerInstanceId " + live + " GROUP BY BatchId",
-                    reader => ((Guid)reader["BatchId"], Convert.ToInt32(reader["Running"])),
+                    reader => (BatchId: (Guid)reader["BatchId"], Running: Convert.ToInt32(reader["Running"])),
                     parameters.ToArray()))
-                .ToDictionary(entry => entry.Item1, entry => entry.Item2);
+                .ToDictionary(entry => entry.BatchId, entry => entry.Running);
 
             var candidates = await QueryAsync(
                 "SELECT " + RowColumns + " FROM [Ixrovik.Translations] t WHERE t.BatchId IS NOT NULL " +
