@@ -15,7 +15,7 @@ namespace Ixrovik.Localization.Translation
         private readonly ITraceLog _traceLog;
         private SemaphoreSlim GlobalSemaphore;
         private readonly ConcurrentDictionary<string, SemaphoreSlim> BatchSemaphores = new ConcurrentDictionary<string, SemaphoreSlim>();
-        private readonly HashSet<string> _runningJobs = new HashSet<string>();
+        private readonly List<string> _runningJobs = new List<string>();
 
         // Cached limits and semaphore recreation support
         private int _cachedGlobalLimit;
@@ -65,17 +65,16 @@ namespace Ixrovik.Localization.Translation
             // Refresh limits before acquiring semaphores so limit changes take effect immediately
             RefreshLimitsIfChanged();
 
-            SemaphoreSlim batchSemaphore = null;
+            SemaphoreSlim batchSemaphore = GetBatchSemaphore(batchId);
             SemaphoreSlim globalSemaphore = GlobalSemaphore;
 
-            await globalSemaphore.WaitAsync().ConfigureAwait(false);
+            if (batchSemaphore != null)
+            {
+                await batchSemaphore.WaitAsync().ConfigureAwait(false);
+            }
             try
             {
-                batchSemaphore = GetBatchSemaphore(batchId);
-                if (batchSemaphore != null)
-                {
-                    await batchSemaphore.WaitAsync().ConfigureAwait(false);
-                }
+                await globalSemaphore.WaitAsync().ConfigureAwait(false);
 
                 await job().ConfigureAwait(false);
             }
@@ -136,7 +135,8 @@ namespace Ixrovik.Localization.Translation
             string prefix = $"{RequireStore(store)}|{itemId}-{language}-";
             lock (_runningJobs)
             {
-                return System.Linq.Enumerable.Any(_runningJobs, k => k != null && k.StartsWith(prefix, System.StringComparison.Ordinal));
+                return System.Linq.Enumerable.Any(_runningJobs, k => k != null && k.StartsWith(prefix, System.StringComparison.Ordinal)
+                    && (k.Length == prefix.Length || Guid.TryParse(k.Substring(prefix.Length), out _)));
             }
         }
 
