@@ -331,7 +331,7 @@ namespace Ixrovik.Localization.Translation
             record.TargetLanguage = reader["TargetLanguage"].ToString();
             record.SourceLanguage = reader["SourceLanguage"].ToString();
             record.Status = reader["Status"].ToString();
-            record.Timestamp = DateTime.Parse(reader["Timestamp"].ToString());
+            record.Timestamp = reader.GetDateTime(reader.GetOrdinal("Timestamp"));
             record.Hash = reader["Hash"] == DBNull.Value ? null : reader["Hash"].ToString();
             record.Message = reader["Message"] == DBNull.Value ? null : reader["Message"].ToString();
             record.BatchId = reader["BatchId"] != DBNull.Value ? (Guid?)reader["BatchId"] : null;
