@@ -131,6 +131,10 @@ namespace Ixrovik.Localization.Translation
             {
                 // Already signalled.
             }
+            catch (ObjectDisposedException)
+            {
+                // Disposed: the worker has stopped.
+            }
         }
 
         public void Dispose()
