@@ -297,7 +297,6 @@ namespace Ixrovik.Localization.Translation
                     ExpectedJobs = expectedJobs,
                     Metadata = parsed.Metadata
                 });
-                failedAfterQueueing = true;
 
                 // Persist one pending row per queued job.
                 await _translationQueueManager.CreatePendingRowsAsync(batchId, queuedJobs.Select(queuedJob => new PendingTranslationRow
@@ -308,6 +307,7 @@ namespace Ixrovik.Localization.Translation
                     TargetLanguage = queuedJob.TargetLanguage,
                     Metadata = parsed.Metadata
                 }));
+                failedAfterQueueing = true;
                 _translationQueueService?.SignalWorkAvailable();
 
                 var result = new BatchTranslateResult
