@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Sitecore.Data;
 using Sitecore.Data.Items;
@@ -14,7 +15,7 @@ namespace Ixrovik.Localization.Translation
     public class MockTranslationService : ITranslationService
     {
         private static readonly ID SettingsTemplateId = ID.Parse("{04F66E30-F295-418E-85D9-D8B73558F6D5}");
-        private static readonly Random _random = new Random();
+        private static readonly ThreadLocal<Random> _random = new ThreadLocal<Random>(() => new Random(Guid.NewGuid().GetHashCode()));
         
         public string Name => "Mock Translator";
         
@@ -61,7 +62,7 @@ namespace Ixrovik.Localization.Translation
                 var field = fields[i];
                 
                 // Simulate API delay between 100-500ms
-                int delayMs = _random.Next(100, 500);
+                int delayMs = _random.Value.Next(100, 500);
                 await Task.Delay(delayMs);
                 
                 // Apply mock translation by adding language prefix
@@ -86,9 +87,9 @@ namespace Ixrovik.Localization.Translation
                 });
                 
                 // Occasional longer pauses to simulate network variations
-                if (_random.Next(0, 5) == 0)
+                if (_random.Value.Next(0, 5) == 0)
                 {
-                    await Task.Delay(_random.Next(50, 200));
+                    await Task.Delay(_random.Value.Next(50, 200));
                 }
             }
             
