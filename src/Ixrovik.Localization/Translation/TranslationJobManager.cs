@@ -121,7 +121,7 @@ namespace Ixrovik.Localization.Translation
             batchId = TranslationGuid.Normalize(batchId) ?? string.Empty;
             lock (_runningJobs)
             {
-                return _runningJobs.Contains($"{RequireStore(store)}|{itemId}-{language}-{batchId}");
+                return _runningJobs.Contains($"{RequireStore(store)}|{itemId}-{language}|{batchId}");
             }
         }
 
@@ -132,11 +132,10 @@ namespace Ixrovik.Localization.Translation
                 return false;
             }
             // The key begins with the store and item before the hyphen; generated GUIDs cannot collide.
-            string prefix = $"{RequireStore(store)}|{itemId}-{language}-";
+            string prefix = $"{RequireStore(store)}|{itemId}-{language}|";
             lock (_runningJobs)
             {
-                return System.Linq.Enumerable.Any(_runningJobs, k => k != null && k.StartsWith(prefix, System.StringComparison.Ordinal)
-                    && (k.Length == prefix.Length || Guid.TryParse(k.Substring(prefix.Length), out _)));
+                return System.Linq.Enumerable.Any(_runningJobs, k => k != null && k.StartsWith(prefix, System.StringComparison.Ordinal));
             }
         }
 
@@ -145,7 +144,7 @@ namespace Ixrovik.Localization.Translation
             RefreshLimitsIfChanged();
             batchId = TranslationGuid.Normalize(batchId);
             jobId = string.IsNullOrWhiteSpace(jobId) ? "job-" + DateTime.UtcNow.Ticks : jobId;
-            string key = $"{RequireStore(store)}|{itemId}-{language}-{batchId ?? string.Empty}";
+            string key = $"{RequireStore(store)}|{itemId}-{language}|{batchId ?? string.Empty}";
             lock (_runningJobs)
             {
                 _runningJobs.Add(key);
